@@ -10,6 +10,7 @@ using System.Runtime.CompilerServices;
 
 using SkySwitchPro_V1.Core.Commands;
 using SkySwitchPro_V1.Core.Client;
+using SkySwitchPro_V1.Core.Models;
 using SkySwitchPro_V1.Serial;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -35,7 +36,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
     private TaskCompletionSource<(string? fw, string? sn)>? _handshakeTcs;
 
     private bool _suppressDarkModeCommand;
-    private SkySwitchStatus? _lastStatus;
+    private StatusDto? _lastStatus;
     private readonly SkySwitchClient _client;
     private readonly SerialPortTransport _transport = new();
 
@@ -823,7 +824,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
 
 
 
-    private void Client_StatusReceived(object? sender, SkySwitchStatus st)
+    private void Client_StatusReceived(object? sender, StatusDto st)
     {
         _ = _ui.InvokeAsync(() =>
         {

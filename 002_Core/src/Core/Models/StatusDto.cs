@@ -22,6 +22,6 @@ public sealed record StatusDto
     public int AgeSeconds { get; init; }
 
     public bool UtcOk { get; init; }
-    public string UtcHms { get; init; } = "000000"; // HHmmss
+    public int UtcHms { get; init; }                // HHmmss
     public int UtcDate { get; init; }               // YYYYMMDD
 }
