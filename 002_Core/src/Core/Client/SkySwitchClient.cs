@@ -27,7 +27,6 @@ public sealed class SkySwitchClient
 
     public async Task ConnectAsync(string portName, int baudRate)
     {
-        await DisconnectAsync().ConfigureAwait(false);
         await _transport.OpenAsync(portName, baudRate).ConfigureAwait(false);
 
         var cts = new CancellationTokenSource();
