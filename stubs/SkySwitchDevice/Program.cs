@@ -47,11 +47,10 @@ public static class Program
         {
             var utc = DateTime.UtcNow;
             long I(string key, double scale) => (long)Math.Round(values[key] * scale);
-            return FormattableString.Invariant(
-                $"STATUS;uptime={(long)clock.Elapsed.TotalSeconds};mount={(mountOn ? 1 : 0)};bme=1;temp={I("temp", 10)};rh={I("rh", 10)};press={I("press", 10)};") +
-                FormattableString.Invariant(
-                $"gps=1;fix=1;lat={I("lat", 1e7)};lon={I("lon", 1e7)};alt={I("alt", 100)};sats={I("sats", 1)};hdop=9;snr=35;age=0;") +
-                $"utcok=1;utc={utc:HHmmss};date={utc:yyyyMMdd}";
+            return string.Create(CultureInfo.InvariantCulture,
+                $"STATUS;uptime={(long)clock.Elapsed.TotalSeconds};mount={(mountOn ? 1 : 0)};bme=1;temp={I("temp", 10)};rh={I("rh", 10)};press={I("press", 10)};" +
+                $"gps=1;fix=1;lat={I("lat", 1e7)};lon={I("lon", 1e7)};alt={I("alt", 100)};sats={I("sats", 1)};hdop=9;snr=35;age=0;" +
+                $"utcok=1;utc={utc:HHmmss};date={utc:yyyyMMdd}");
         }
 
         using var port = new SerialPort(args[0], 115200) { NewLine = "\n" };

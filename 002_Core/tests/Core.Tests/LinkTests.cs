@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -76,9 +77,8 @@ public sealed class LinkTests : IDisposable
         Assert.Equal(-72_500_000, st.LonE7);
         Assert.Equal(-34, st.TempCx10);
         Assert.True(st.UtcOk && st.GpsValid && st.BmeOk);
-        var utc = DateTime.UtcNow;
-        var sent = new DateTime(utc.Year, utc.Month, utc.Day, st.UtcHms / 10000, st.UtcHms / 100 % 100, st.UtcHms % 100, DateTimeKind.Utc);
-        Assert.InRange((utc - sent).TotalSeconds, -2, 10);
+        var sent = DateTime.ParseExact($"{st.UtcDate}{st.UtcHms:000000}", "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+        Assert.InRange((DateTime.UtcNow - sent).TotalSeconds, -2, 10);
     }
 
     [Fact]
