@@ -679,7 +679,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
 
         SetOffsetsCommand = new RelayCommand(SetOffsets);
 
-        PulseCommand = new RelayCommand(Pulse, () => IsConnected);
+        PulseCommand = new RelayCommand(Pulse, () => CanPulse);
 
         SetBoltwoodPathCommand = new RelayCommand(SetBoltwoodPath, () => IsConnected);
 
