@@ -1409,7 +1409,18 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
 
     public void Dispose()
     {
-        try { DisposeAsync().AsTask().GetAwaiter().GetResult(); }
+        try
+        {
+            var task = DisposeAsync().AsTask();
+            if (_ui.CheckAccess())
+            {
+                // On the UI thread: keep the dispatcher running while waiting, as DisconnectAsync awaits work queued onto it
+                var frame = new DispatcherFrame();
+                task.ContinueWith(_ => frame.Continue = false, TaskScheduler.Default);
+                Dispatcher.PushFrame(frame);
+            }
+            task.GetAwaiter().GetResult();
+        }
         catch { }
     }
 
