@@ -897,9 +897,9 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
             // UTC time from GPS
             if (st.UtcOk && st.UtcHms > 0)
             {
-                int hh = (int)(st.UtcHms / 10000);
-                int mm = (int)((st.UtcHms / 100) % 100);
-                int ss = (int)(st.UtcHms % 100);
+                int hh = st.UtcHms / 10000;
+                int mm = (st.UtcHms / 100) % 100;
+                int ss = st.UtcHms % 100;
                 UtcTimeText = $"UTC: {hh:00}:{mm:00}:{ss:00}";
             }
             else
