@@ -389,7 +389,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
         private set { _gpsConnBrush = value; OnPropertyChanged(); }
     }
 
-    // ✅ Weather sensor connection status - separate binding for BME/weather sensor data
+    // Weather sensor connection status - separate binding for BME/weather sensor data
     private string _weatherConnText = "Not connected";
     public string WeatherConnText
     {
@@ -1182,7 +1182,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
             // Can be from USB unplug or invalid port; ignore
         }
 
-        // ✅ TÜM UI state set ettiğimizi BURADA topluyoruz
+        // TÜM UI state set ettiğimizi BURADA topluyoruz
         await _ui.InvokeAsync(() =>
         {
             IsConnected = false;
@@ -1424,7 +1424,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
         catch { }
     }
 
-    // ✅ Load persisted settings and apply to view model (UI + commands)
+    // Load persisted settings and apply to view model (UI + commands)
     private void LoadSettings()
     {
         _suspendSave = true;
