@@ -1810,14 +1810,14 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable, ID
         catch { }
 
         // default logs folder
-        var publicDir = Path.Combine(
+        var defaultLogsDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "SkySwitchPro",
             "WeatherLogs"
         );
 
-        Directory.CreateDirectory(publicDir);
-        return publicDir;
+        Directory.CreateDirectory(defaultLogsDir);
+        return defaultLogsDir;
     }
     
     private void UpdateOffsetsStatusBar()
